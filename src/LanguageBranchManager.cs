@@ -20,10 +20,8 @@ using EPiServer.Construction;
 using EPiServer.Construction.Internal;
 using EPiServer.Core;
 using EPiServer.Data.Entity;
-using EPiServer.Data.Providers;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
-using EPiServer.Framework.Localization;
 using EPiServer.Globalization;
 using EPiServer.Logging;
 using EPiServer.Labs.LanguageManager.Business;
@@ -269,7 +267,7 @@ public class LanguageBranchManager : ILanguageBranchManager
 				 .OrderBy(v => v.Saved)
 				 .FirstOrDefault();
 			var lastSavedVersion = relatedContentVersions
-				 .OrderBy(v => v.Saved)
+				 .OrderByDescending(v => v.Saved)
 				 .FirstOrDefault();
 			var isPublished = IsPublished(content, lb);
 			// VersionStatus reports Published when IsPublished confirms it. Otherwise it uses the

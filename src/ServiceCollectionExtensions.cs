@@ -1,7 +1,8 @@
 /*
  * Registers SettingsDictionaryJsonConverter with both of the JSON pipelines ASP.NET Core uses: the
  * MVC controller serializer options and the HTTP JSON options used by minimal APIs. The older
- * AddLanguageManagerOpenAi entry point only forwards to AddLanguageManagerAIAssistant.
+ * AddLanguageManagerOpenAi entry point only forwards to AddLanguageManagerAIAssistant. It also binds
+ * the AI Assistant options and registers the services that translate through it.
  */
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,6 +15,9 @@ using System.Text.Json.Serialization;
 using EPiServer.Shell.ViewComposition;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Talrinix.Optimizely.AIAssistant.Models;
+using Talrinix.Optimizely.AIAssistant.Services;
 
 public static class ServiceCollectionExtensions
 {
@@ -25,6 +29,12 @@ public static class ServiceCollectionExtensions
 
     public static IServiceCollection AddLanguageManagerAIAssistant(this IServiceCollection services)
     {
+        services.AddOptions<AIAssistantOptions>().BindConfiguration(AIAssistantOptions.SectionName);
+        // One AILanguageManagerService per application, since it keeps the request counter.
+        services.TryAddSingleton<AILanguageManagerService>();
+        services.TryAddSingleton<TranslationService>();
+        services.TryAddSingleton<TokenService>();
+
         services.Configure<JsonOptions>(options =>
         {
             // The type check makes repeated calls idempotent, so the converter is added at most
