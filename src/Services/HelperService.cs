@@ -17,12 +17,13 @@ public static class HelperService
     public static string RemoveHtmlTags(string text) => HtmlTag.Replace(text, "");
 
     /// <summary>
-    /// The current site's name when one of its hosts serves the language or serves every
-    /// language, else an empty string.
+    /// The current site's name when one of its hosts serves the language, or when none of them is
+    /// bound to a language; else an empty string.
     /// </summary>
     public static string GetSites(CultureInfo language)
     {
         var site = SiteDefinition.Current;
-        return site.Hosts.Any(host => host.Language is null || host.Language.Name == language.Name) ? site.Name ?? "" : "";
+        var served = site.Hosts.All(host => host.Language is null) || site.Hosts.Any(host => host.Language?.Name == language.Name);
+        return served ? site.Name ?? "" : "";
     }
 }

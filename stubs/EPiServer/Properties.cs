@@ -35,7 +35,7 @@ public abstract class PropertyData
 
     public virtual object Value { get; set; }
 
-    public string ToWebString() => Value?.ToString();
+    public string ToWebString() => Value?.ToString() ?? string.Empty;
 
     /// <summary>
     /// Copies the value too, so that the clone and the original share no writable object.
