@@ -130,6 +130,10 @@ public class TeaserBlock : BlockData
     public virtual string Heading { get => Get<string>(); set => Set(value); }
 }
 
+public class SharedTeaserBlock : TeaserBlock
+{
+}
+
 public class FaqItem
 {
     public string? Question { get; set; }

@@ -97,8 +97,8 @@ public class TranslationRulesTests
     [Fact]
     public async Task Nested_blocks_block_lists_and_inline_blocks_are_translated_and_shared_blocks_only_referenced()
     {
-        var site = new Site();
-        var shared = site.Publish(new TeaserBlock { Name = "Shared", Heading = "Shared" });
+        var site = new Site(new() { [Overrides + "ExcludedContentTypes:0"] = typeof(SharedTeaserBlock).FullName });
+        var shared = site.Publish(new SharedTeaserBlock { Name = "Shared", Heading = "Shared" });
         var area = new ContentArea();
         area.Items.Add(new ContentAreaItem { InlineBlock = new TeaserBlock { Heading = "Inline" }, RenderSettings = { ["data-inlineblockname"] = "Inline block" } });
         area.Items.Add(new ContentAreaItem { ContentLink = shared });
@@ -119,7 +119,7 @@ public class TranslationRulesTests
         Assert.Equal("[sv]Inline block", branch.Area.Items[0].RenderSettings["data-inlineblockname"]);
         Assert.Equal(shared, branch.Area.Items[1].ContentLink);
         Assert.Equal("[sv]Last", ((TeaserBlock)branch.Area.Items[2].InlineBlock).Heading);
-        Assert.Null(site.Branch<TeaserBlock>(shared));
+        Assert.Null(site.Branch<SharedTeaserBlock>(shared));
         Assert.Equal("Nested", site.Repository.Get<TestPage>(link).Teaser.Heading);
     }
 
