@@ -2,6 +2,7 @@
  * Job 4: LanguageBranchManager, resolved as ILanguageBranchManager and called as the Language
  * Manager calls it: creating, deleting, toggling and listing branches, copying and translating.
  */
+using System.ComponentModel;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
@@ -50,15 +51,14 @@ public class LanguageBranchManagerTests
         var link = PublishPage();
         _site.Manager.CreateLanguageBranch(link, "sv", out _);
 
-        _site.Repository.DeletingLanguageBranch += (_, e) => e.Cancel = true;
+        EventHandler<CancelEventArgs> cancel = (_, e) => e.Cancel = true;
+        _site.Repository.DeletingLanguageBranch += cancel;
         Assert.False(_site.Manager.DeleteLanguageBranch(link, "sv"));
         Assert.NotNull(_site.Branch<TestPage>(link));
 
-        var site = new Site();
-        link = site.Publish(new TestPage { Name = "Hello" });
-        site.Manager.CreateLanguageBranch(link, "sv", out _);
-        Assert.True(site.Manager.DeleteLanguageBranch(link, " sv "));
-        Assert.Null(site.Branch<TestPage>(link));
+        _site.Repository.DeletingLanguageBranch -= cancel;
+        Assert.True(_site.Manager.DeleteLanguageBranch(link, " sv "));
+        Assert.Null(_site.Branch<TestPage>(link));
     }
 
     [Fact]
