@@ -27,8 +27,6 @@ public class ContentType
 
     public Guid GUID { get; init; }
 
-    public string Name { get; init; }
-
     public Type ModelType { get; init; }
 
     public IList<PropertyDefinition> PropertyDefinitions { get; init; }
@@ -109,30 +107,21 @@ public class ContentModelRegistry : IContentTypeRepository, IPropertyDefinitionR
             PropertyDefinitions[definition.ID] = definition;
         }
 
-        return new ContentType { ID = Interlocked.Increment(ref _lastId), GUID = Guid.NewGuid(), Name = modelType.Name, ModelType = modelType, PropertyDefinitions = definitions };
+        return new ContentType { ID = Interlocked.Increment(ref _lastId), GUID = Guid.NewGuid(), ModelType = modelType, PropertyDefinitions = definitions };
     }
 
-    private static Type GetBackingType(Type valueType)
+    /// <summary>Exact types first, then blocks, then lists: of blocks, else of plain items.</summary>
+    private static Type GetBackingType(Type valueType) => valueType switch
     {
-        if (typeof(BlockData).IsAssignableFrom(valueType))
-        {
-            return typeof(PropertyBlock);
-        }
-
-        if (valueType != typeof(string) && valueType.GetInterface("IEnumerable`1")?.GetGenericArguments()[0] is { } itemType && !typeof(LinkItemCollection).IsAssignableFrom(valueType))
-        {
-            return typeof(BlockData).IsAssignableFrom(itemType) ? typeof(PropertyCollection) : typeof(PropertyList<>).MakeGenericType(itemType);
-        }
-
-        return valueType switch
-        {
-            _ when valueType == typeof(string) => typeof(PropertyString),
-            _ when valueType == typeof(XhtmlString) => typeof(PropertyXhtmlString),
-            _ when valueType == typeof(ContentArea) => typeof(PropertyContentArea),
-            _ when valueType == typeof(LinkItem) => typeof(PropertyLinkItem),
-            _ when valueType == typeof(LinkItemCollection) => typeof(PropertyLinkCollection),
-            _ when valueType == typeof(DateTime) => typeof(PropertyDate),
-            _ => throw new NotSupportedException($"No property type for {valueType}.")
-        };
-    }
+        _ when valueType == typeof(string) => typeof(PropertyString),
+        _ when valueType == typeof(XhtmlString) => typeof(PropertyXhtmlString),
+        _ when valueType == typeof(ContentArea) => typeof(PropertyContentArea),
+        _ when valueType == typeof(LinkItem) => typeof(PropertyLinkItem),
+        _ when valueType == typeof(LinkItemCollection) => typeof(PropertyLinkCollection),
+        _ when valueType == typeof(DateTime) => typeof(PropertyDate),
+        _ when typeof(BlockData).IsAssignableFrom(valueType) => typeof(PropertyBlock),
+        _ when valueType.GetInterface("IEnumerable`1")?.GetGenericArguments()[0] is { } itemType =>
+            typeof(BlockData).IsAssignableFrom(itemType) ? typeof(PropertyCollection) : typeof(PropertyList<>).MakeGenericType(itemType),
+        _ => throw new NotSupportedException($"No property type for {valueType}.")
+    };
 }

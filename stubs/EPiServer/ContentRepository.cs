@@ -128,9 +128,12 @@ public class ContentRepository : IContentRepository, IContentVersionRepository
 
         version.Saved = DateTime.Now;
         version.Status = action.HasFlag(SaveAction.Publish) ? VersionStatus.Published : VersionStatus.CheckedOut;
-        foreach (var other in versions.Where(other => other != version && version.Status == VersionStatus.Published && other.Status == VersionStatus.Published))
+        if (version.Status == VersionStatus.Published)
         {
-            other.Status = VersionStatus.PreviouslyPublished;
+            foreach (var other in versions.Where(other => other != version && other.Status == VersionStatus.Published))
+            {
+                other.Status = VersionStatus.PreviouslyPublished;
+            }
         }
 
         if (!action.HasFlag(SaveAction.SkipSetCommonDraft) || !versions.Any(existing => existing.IsCommonDraft))

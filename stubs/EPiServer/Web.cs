@@ -19,8 +19,6 @@ public class SiteDefinition
 
 public class HostDefinition
 {
-    public string Name { get; set; }
-
     /// <summary>The language this host serves; null when it serves every language.</summary>
     public CultureInfo Language { get; set; }
 }
