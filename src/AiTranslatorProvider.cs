@@ -77,7 +77,7 @@ namespace Talrinix.Optimizely.AIAssistant.LanguageManager
             {
                 CultureInfo? fromLanguage = fromLang == null ? null : new CultureInfo(fromLang);
                 var toLanguage = new CultureInfo(toLang);
-                result.Text = _aiService.Service.TranslateText(inputText, fromLanguage, toLanguage, "LanguageManager").Result;
+                result.Text = await _aiService.Service.TranslateText(inputText, fromLanguage, toLanguage, "LanguageManager");
                 result.IsSuccess = true;
             }
             catch (Exception ex)

@@ -388,9 +388,10 @@ public class LanguageBranchManager : ILanguageBranchManager
 		}
 		catch (Exception ex)
 		{
-			// If any translation fails, the error is logged and the array holds only the results
-			// added before the first failure. The input strings are not returned in this case.
+			// If any translation fails, the error is logged and rethrown, so no partial array
+			// replaces the input strings.
 			_logger.LogError(ex, "Translate string list task failed.");
+			throw;
 		}
 
 		return result.ToArray();

@@ -1,9 +1,9 @@
 /*
  * Checks the bound override options once they are built and, because start-up validation is
- * registered for them, before the host starts. Each check walks one list or dictionary and returns
- * at the first bad entry, so only one error is reported per run even when several values are
- * wrong. The checks run in a fixed order: excluded content types, excluded properties, preserved
- * properties, then the per-language URL segment modes.
+ * registered for them, before the host starts. Each check walks one list or dictionary, or reads one
+ * value, and returns at the first bad entry, so only one error is reported per run even when several
+ * values are wrong. The checks run in a fixed order: excluded content types, excluded properties,
+ * preserved properties, the per-language URL segment modes, then the default URL segment mode.
  */
 using System;
 using System.Linq;
@@ -108,6 +108,12 @@ internal sealed class LanguageManagerOverrideOptionsValidator
                 return ValidateOptionsResult.Fail(
                     $"{LanguageManagerOverrideOptions.SectionName}:UrlSegments:Languages:{entry.Key} has invalid mode '{entry.Value}'.");
             }
+        }
+
+        if (!Enum.IsDefined(typeof(UrlSegmentTranslationMode), options.UrlSegments.DefaultMode))
+        {
+            return ValidateOptionsResult.Fail(
+                $"{LanguageManagerOverrideOptions.SectionName}:UrlSegments:DefaultMode has invalid mode '{options.UrlSegments.DefaultMode}'.");
         }
 
         return ValidateOptionsResult.Success;

@@ -6,6 +6,8 @@ using System.ComponentModel;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAccess;
+using EPiServer.Labs.LanguageManager.Business.Providers;
+using EPiServer.Labs.LanguageManager.Models;
 using EPiServer.Security;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -127,12 +129,26 @@ public class LanguageBranchManagerTests
     }
 
     [Fact]
-    public async Task TranslateStringList_translates_each_string_in_order_and_cuts_dollar_pairs()
+    public async Task TranslateStringList_translates_each_string_in_order_cuts_dollar_pairs_and_passes_on_a_failure()
     {
         var strings = await _site.Manager.TranslateStringList(new List<string> { " one$ $ ", "two" }, new TagTranslator(), "en", "sv");
 
         Assert.Equal(new[] { "[sv] one", "[sv]two" }, strings);
         Assert.Equal(42, await _site.Manager.TranslateStringList(42, new TagTranslator(), "en", "sv"));
+        await Assert.ThrowsAsync<TimeoutException>(() => _site.Manager.TranslateStringList(new[] { "one", "two" }, new FailingTranslator(), "en", "sv"));
+    }
+
+    private sealed class FailingTranslator : IMachineTranslatorProvider
+    {
+        public string DisplayName => "Failing";
+
+        public bool Initialize(ITranslatorProviderConfig config) => true;
+
+        public TranslateTextResult Translate(string inputText, string fromLang, string toLang) => throw new NotSupportedException();
+
+        public Task<TranslateTextResult> TranslateAsync(string inputText, string fromLang, string toLang) => inputText == "two"
+            ? Task.FromException<TranslateTextResult>(new TimeoutException("The translator timed out."))
+            : Task.FromResult(new TranslateTextResult { IsSuccess = true, Text = inputText });
     }
 
     [Fact]
