@@ -451,10 +451,8 @@ public class LanguageBranchManager : ILanguageBranchManager
 			? targetContentData.Property.ToList() // To be able to mock interface properties in order to get 100% code coverage
 			: targetContentData.Property.Where(pd => pd.IsLanguageSpecific && !pd.IsMetaData).ToList();
 
-		foreach (var propertyData in propertiesToProcess)
+		foreach (var destProp in propertiesToProcess)
 		{
-			var destProp = propertyData;
-
 			var sourceProperty = sourceContentData.Property[destProp.Name];
 			if (sourceProperty == null)
 			{
@@ -514,12 +512,11 @@ public class LanguageBranchManager : ILanguageBranchManager
 
 				if (sourceValue != null)
 				{
-					if (itemProperty is IPropertyBlock blockItemProperty &&
+					if (itemProperty is IPropertyBlock blockProperty &&
 					    sourceValue is IReadOnlyCollection<IContentData> collection)
 					{
 						foreach (var sourceNestedItem in collection)
 						{
-							var blockProperty = blockItemProperty;
 							_propertyBlockBuilder.AddItemProperties(blockProperty, propertyDefinition);
 							var nestedType = sourceNestedItem.GetOriginalType();
 							var nestedTranslateNode = translateThisNode && !IsExcludedContentType(nestedType);
