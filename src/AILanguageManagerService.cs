@@ -64,7 +64,7 @@ public class AILanguageManagerService
             Clientkey = _options.Value.ApiKey ?? "",
             Model = models.Service?.GetModelForTranslations(toLanguage, fromLanguage, _options.Value.AIModel),
             ReferringUrl = SiteDefinition.Current.SiteUrl.ToString(),
-            Sites = HelperService.GetSites(new CultureInfo(fromLanguageShort)),
+            Sites = HelperService.GetSites(fromLanguage),
             UserName = _options.Value.AccountName,
             PluginVersion = pluginVersion,
             AssistantInstructions = instructions.Service?.GetInstructionsForTranslations(toLanguage, fromLanguage),
@@ -107,7 +107,7 @@ public class AILanguageManagerService
                 {
                     if (requestModel.IsHtml)
                     {
-                        return $"<p style=\"color:red\">" + result.AiStatus;
+                        return "<p style=\"color:red\">" + result.AiStatus;
                     }
 
                     return HelperService.RemoveHtmlTags(result.AiStatus ?? result.LicenseHtml);
@@ -118,7 +118,7 @@ public class AILanguageManagerService
                 {
                     if (requestModel.IsHtml)
                     {
-                        return $"<p style=\"color:red\">" + result.LicenseHtml + "</span>" + result.Text;
+                        return "<p style=\"color:red\">" + result.LicenseHtml + "</span>" + result.Text;
                     }
 
                     return HelperService.RemoveHtmlTags(result.LicenseHtml) + " - " + result.Text;
